@@ -4,6 +4,7 @@ using ChecksumDB;
 using SwiftPbo;
 using System;
 using System.Collections.Generic;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;

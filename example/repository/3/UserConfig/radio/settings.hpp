@@ -1,0 +1,1 @@
+radio_volume = 0.8;

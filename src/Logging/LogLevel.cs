@@ -1,0 +1,9 @@
+namespace SELDAVO.Logging
+{
+    public enum LogLevel
+    {
+        Debug,
+        Error
+    }
+
+}
