@@ -292,6 +292,8 @@ namespace SELDAVO.Syncer
             {
                 _logger.Log(LogLevel.Debug, "No mods in modset.");
                 _done = true;
+                Task.WaitAll(DownloadTasks.ToArray());
+                _progress.DownloadHandlers.Clear();
                 return;
             }
 

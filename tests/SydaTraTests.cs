@@ -133,6 +133,7 @@ namespace SELDAVO.Syncer.Tests
             await Make().Update(new[] { "@nope" });
 
             Assert.Contains("Could not find mods: @nope", _log);
+            Assert.Empty(_progress.DownloadHandlers);
             Assert.Equal(0, _progress.TotalSize);
             Assert.Equal(new[] { "@a", "@current" }, Directory.GetDirectories(_root + "/mods").Select(Path.GetFileName).OrderBy(t => t));
         }
