@@ -76,7 +76,7 @@ namespace SELDAVO.Syncer.Tests
             Assert.Equal(20, _progress.TotalSize);
         }
 
-        [Fact]
+        [Fact(Timeout = 60000)]
         public async Task UpdateBringsWholeFilesAndDeletesWhatTheModLacks()
         {
             var sydaTra = Make();
@@ -93,7 +93,7 @@ namespace SELDAVO.Syncer.Tests
             Assert.Empty(await sydaTra.FindChanges());
         }
 
-        [Fact]
+        [Fact(Timeout = 60000)]
         public async Task UpdatePatchesArchivesEntryByEntryAndDownloadsObfuscatedOnesWhole()
         {
             AddMod(5, "@p");
@@ -127,7 +127,7 @@ namespace SELDAVO.Syncer.Tests
             Assert.False(File.Exists(_root + "/ts3/plugins/plug.dll") || Directory.Exists(_root + "/game/UserConfig/a"));
         }
 
-        [Fact]
+        [Fact(Timeout = 60000)]
         public async Task UpdateLogsModNamesThatTheIndexLacksAndTouchesNothing()
         {
             await Make().Update(new[] { "@nope" });
