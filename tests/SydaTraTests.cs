@@ -50,9 +50,10 @@ namespace SELDAVO.Syncer.Tests
             Write(_root + "/ts3/plugins/other.dll", "other");
             Write(_root + "/game/UserConfig/keep.hpp", "keep");
 
-            // What a client without membership leaves out: members-only, server-only, up to date.
+            // What FindChanges leaves out for a server without membership: members-only,
+            // client-only, up to date.
             AddMod(2, "@members", membersOnly: true);
-            AddMod(3, "@server", onClients: false);
+            AddMod(3, "@client", onServer: false);
             AddMod(4, "@current");
             foreach (var id in new[] { 2, 3, 4 })
             {
@@ -66,7 +67,7 @@ namespace SELDAVO.Syncer.Tests
         [Fact]
         public async Task FindChangesListsWhatEachFolderNeedsAndLeavesOutModsThatDontApply()
         {
-            var change = Assert.Single(await Make().FindChanges());
+            var change = Assert.Single(await Make(isServer: true).FindChanges());
 
             Assert.Equal(1, change.ModId);
             Assert.Equivalent(new[] { "\\\\mod.cpp", "\\\\addons\\x.txt", "\\\\plug.dll", "\\\\a\\cfg.hpp" }, change.FilesToDownload);
@@ -79,7 +80,7 @@ namespace SELDAVO.Syncer.Tests
         [Fact(Timeout = 60000)]
         public async Task UpdateBringsWholeFilesAndDeletesWhatTheModLacks()
         {
-            var sydaTra = Make();
+            var sydaTra = Make(isServer: true);
             await sydaTra.Update(new[] { "@a" });
 
             Assert.Equal("new", File.ReadAllText(_root + "/mods/@a/mod.cpp"));
@@ -166,9 +167,9 @@ namespace SELDAVO.Syncer.Tests
             return Enumerable.Range(0, count).Select(i => (byte)(i * seed)).ToArray();
         }
 
-        private void AddMod(int id, string folder, bool membersOnly = false, bool onClients = true, bool plugin = false, bool userConfig = false)
+        private void AddMod(int id, string folder, bool membersOnly = false, bool onServer = true, bool plugin = false, bool userConfig = false)
         {
-            _mods.Add(new ModViewModel() { ModId = id, Name = folder, FolderName = folder, MembersOnly = membersOnly, RunOnClients = onClients, RunOnServer = true, HasTeamSpeakPlugin = plugin, HasUserConfig = userConfig });
+            _mods.Add(new ModViewModel() { ModId = id, Name = folder, FolderName = folder, MembersOnly = membersOnly, RunOnClients = true, RunOnServer = onServer, HasTeamSpeakPlugin = plugin, HasUserConfig = userConfig });
             Write(_root + "/repo/index.json", JsonConvert.SerializeObject(new RepositoryIndexViewModel() { Mods = _mods }));
         }
 
@@ -188,9 +189,9 @@ namespace SELDAVO.Syncer.Tests
             PboArchive.Clone(_root + path, new ProductEntry("mod", "x\\p", version, null), files, Bytes(20, 7));
         }
 
-        private SydaTra Make(bool useSwiftPbo = false, string mods = "/mods", string ts3 = "/ts3", string game = "/game")
+        private SydaTra Make(bool isServer = false, bool useSwiftPbo = false, string mods = "/mods", string ts3 = "/ts3", string game = "/game")
         {
-            return new SydaTra(new Clients(_address), _progress, this, _root + mods, _root + ts3, _root + game, _root + "/temp", false, false, useSwiftPbo);
+            return new SydaTra(new Clients(_address), _progress, this, _root + mods, _root + ts3, _root + game, _root + "/temp", false, isServer, useSwiftPbo);
         }
 
         void ISELDAVO2Logger.Log(LogLevel level, string message)
