@@ -108,8 +108,8 @@ namespace SELDAVO.RepositoryServer
             }
 
             int split = path.IndexOf(".pbo" + separator, StringComparison.OrdinalIgnoreCase) + 4;
-            string archivePath = path.Substring(0, Math.Max(split, 0));
-            if (split < 4 || !File.Exists(archivePath))
+            string archivePath = split < 4 ? null : path.Substring(0, split);
+            if (!File.Exists(archivePath))
             {
                 return null;
             }
