@@ -34,7 +34,7 @@ namespace SELDAVO.Syncer
                 {
                     case PackingType.Uncompressed:
                         {
-                            return 0x56657273;
+                            return 0;
                         }
 
                     case PackingType.Compressed:

@@ -26,6 +26,7 @@ namespace SELDAVO.Syncer
         private bool _isServer;
         private bool _useSwiftPbo;
         private int downloadThreadCount = 4;
+        private int downloadTryCount = 3;
         private bool _done = false;
         private bool _downloadDone = false;
         private bool _rebuildDone = false;
@@ -43,6 +44,7 @@ namespace SELDAVO.Syncer
         public class PendingPboDownload
         {
             public bool Active;
+            public int Failures;
             public string Dest;
             public FileDownloadRequestModel Request;
         }
@@ -50,6 +52,7 @@ namespace SELDAVO.Syncer
         public class PendingDirectDownload
         {
             public bool Active;
+            public int Failures;
             public string Dest;
             public long FileSize { get; set; }
             public FileDownloadRequestModel Request;
@@ -269,449 +272,461 @@ namespace SELDAVO.Syncer
             // This MD5 instance is used only on the scanning path, never from the worker tasks.
             MD5 md5 = MD5.Create();
 
-            var index = await _clients.RepositoryClient.GetIndexAsync();
+            // A scan that fails still stops the workers and the rebuild loop before the error
+            // reaches the caller.
+            try
+            {
+                var index = await _clients.RepositoryClient.GetIndexAsync();
             
-            var mods = modset.Select(m => index.Mods.FirstOrDefault(t => t.FolderName == m)).ToList();
+                var mods = modset.Select(m => index.Mods.FirstOrDefault(t => t.FolderName == m)).ToList();
                                                                         
-            // A mod stays when it is not members-only or the user is a member, and it runs on this
-            // side: clients when not a server, the server when a server.
-            mods = mods.Where(t => t == null || ((!t.MembersOnly.Value || _isMember) && ((t.RunOnClients.Value && !_isServer) || (t.RunOnServer.Value && _isServer)))).ToList();
+                // A mod stays when it is not members-only or the user is a member, and it runs on this
+                // side: clients when not a server, the server when a server.
+                mods = mods.Where(t => t == null || ((!t.MembersOnly.Value || _isMember) && ((t.RunOnClients.Value && !_isServer) || (t.RunOnServer.Value && _isServer)))).ToList();
 
 
-            // Null entries were kept through the filter only so that names missing from the index
-            // could be counted and logged. Mods filtered out for membership or role simply
-            // disappear without a log entry.
-            if(mods.RemoveAll(t=> t == null) > 0)
-            {
-                var missing = modset.Where(t => index.Mods.Any(k => k.FolderName == t) == false).ToList();
-                _logger.Log(LogLevel.Debug, "Could not find mods: " + string.Join(", ",missing));
-            }
-
-
-            if (mods.Count == 0)
-            {
-                _logger.Log(LogLevel.Debug, "No mods in modset.");
-                _done = true;
-                Task.WaitAll(DownloadTasks.ToArray());
-                _progress.DownloadHandlers.Clear();
-                return;
-            }
-
-                for (int i = 0; i < mods.Count; i++)
-            {
-                var repoBaseChecksum = await GetRepoChecksumDB(mods[i]);
-
-                string locaBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
-
-                ChecksumDB.ChecksumDB localBaseChecksum;
-
-                try
+                // Null entries were kept through the filter only so that names missing from the index
+                // could be counted and logged. Mods filtered out for membership or role simply
+                // disappear without a log entry.
+                if(mods.RemoveAll(t=> t == null) > 0)
                 {
-                    localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(locaBaseFolder, _progress);
-                }
-                catch(Exception E)
-                {
-                    // An unreadable mod folder is treated as empty, so every repository file is
-                    // queued for download.
-                    _logger.Log(LogLevel.Debug, new Exception("Could not read log folder: ",E));
-                    localBaseChecksum = new ChecksumDB.ChecksumDB();
+                    var missing = modset.Where(t => index.Mods.Any(k => k.FolderName == t) == false).ToList();
+                    _logger.Log(LogLevel.Debug, "Could not find mods: " + string.Join(", ",missing));
                 }
 
-                List<string> filesToDownload = new List<string>();
-                List<string> filesToDelete = new List<string>();
-                List<string> foldersToDelete = new List<string>();
 
-
-                // The base Compare uses an empty prefix while the plugin and config compares use
-                // "\\". The paths built from its results depend on that difference.
-                repoBaseChecksum.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, true, "");
-
-
-                // Delete Files
-                foreach (var file in filesToDelete)
+                if (mods.Count == 0)
                 {
-                    string filePath = locaBaseFolder + "\\" + file;
-                    if (!IsInsideFolder(locaBaseFolder, filePath))
+                    _logger.Log(LogLevel.Debug, "No mods in modset.");
+                    _done = true;
+                    Task.WaitAll(DownloadTasks.ToArray());
+                    _progress.DownloadHandlers.Clear();
+                    return;
+                }
+
+                    for (int i = 0; i < mods.Count; i++)
+                {
+                    var repoBaseChecksum = await GetRepoChecksumDB(mods[i]);
+
+                    string locaBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
+
+                    ChecksumDB.ChecksumDB localBaseChecksum;
+
+                    try
                     {
-                        _logger.Log(LogLevel.Error, "Skipping delete of file outside mod folder: " + file);
-                        continue;
+                        localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(locaBaseFolder, _progress);
                     }
-                    System.IO.File.Delete(filePath);
-
-                }
-
-                // Delete Folders
-                foreach (var folder in foldersToDelete)
-                {
-                    string folderPath = locaBaseFolder + "\\" + folder;
-                    if (!IsInsideFolder(locaBaseFolder, folderPath))
+                    catch(Exception E)
                     {
-                        _logger.Log(LogLevel.Error, "Skipping delete of folder outside mod folder: " + folder);
-                        continue;
-                    }
-                    System.IO.Directory.Delete(folderPath, true);
-                }
-
-                lock (_progress)
-                {
-                    // Uses the static BytesRequired from the Compare just above. Reading it after
-                    // a later Compare would count the wrong set.
-                    _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
-                }
-
-                //Download Mods
-                foreach (var pbo in filesToDownload)
-                {
-
-                    SetProgressText("Scanning " + pbo + " (Working out paths)");
-
-                    // The relative path is appended without an added separator, unlike the delete
-                    // paths above.
-                    string destfolder = _modFolder + "\\" + mods[i].FolderName + pbo;
-
-                    if (!IsInsideFolder(locaBaseFolder, destfolder))
-                    {
-                        _logger.Log(LogLevel.Error, "Skipping file outside mod folder: " + pbo);
-                        continue;
+                        // An unreadable mod folder is treated as empty, so every repository file is
+                        // queued for download.
+                        _logger.Log(LogLevel.Debug, new Exception("Could not read log folder: ",E));
+                        localBaseChecksum = new ChecksumDB.ChecksumDB();
                     }
 
-                    string pboName = pbo.Split('\\').LastOrDefault();
+                    List<string> filesToDownload = new List<string>();
+                    List<string> filesToDelete = new List<string>();
+                    List<string> foldersToDelete = new List<string>();
 
-                    bool usingSmallFiles = true;
 
-                    //Check for pbo patching
-                    SetProgressText("Scanning " + pbo + " (Checking whether or not to use pbo patching)");
+                    // The base Compare uses an empty prefix while the plugin and config compares use
+                    // "\\". The paths built from its results depend on that difference.
+                    repoBaseChecksum.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, true, "");
 
-                    // Packed archives are patched entry by entry only when SwiftPbo is enabled.
-                    // Every other file, and any archive that falls back, is downloaded whole as
-                    // one zip.
-                    if (pbo.EndsWith(".pbo", StringComparison.InvariantCultureIgnoreCase) && _useSwiftPbo)
+
+                    // Delete Files
+                    foreach (var file in filesToDelete)
                     {
-                        usingSmallFiles = false;
-                        SetProgressText("Scanning " + pbo + " (Downloading PBO Info)");
-                        var pboinfo = await GetPboInfo(mods[i], pbo);
-
-                        bool IsObfuscated = pboinfo.ProductEntry.ProductVersion.ToLower().Contains("obfuscated");
-
-                        string tempdest = _tempFolder + "\\" + mods[i].FolderName;
-
-
-                        PboArchive pboArchive = null;
-
-                        // The local archive is opened only as a source of reusable entries. A
-                        // failure to open it leaves pboArchive null, which forces a whole download
-                        // below.
-                        if(System.IO.File.Exists(destfolder) && IsObfuscated ==  false)
+                        string filePath = locaBaseFolder + "\\" + file;
+                        if (!IsInsideFolder(locaBaseFolder, filePath))
                         {
-                            try
-                            {
-                                SetProgressText("Scanning " + pbo + " (Opening existing PBO)");
-                                pboArchive = new PboArchive(destfolder, true);
-                            }catch{ }
+                            _logger.Log(LogLevel.Error, "Skipping delete of file outside mod folder: " + file);
+                            continue;
+                        }
+                        System.IO.File.Delete(filePath);
+
+                    }
+
+                    // Delete Folders
+                    foreach (var folder in foldersToDelete)
+                    {
+                        string folderPath = locaBaseFolder + "\\" + folder;
+                        if (!IsInsideFolder(locaBaseFolder, folderPath))
+                        {
+                            _logger.Log(LogLevel.Error, "Skipping delete of folder outside mod folder: " + folder);
+                            continue;
+                        }
+                        System.IO.Directory.Delete(folderPath, true);
+                    }
+
+                    lock (_progress)
+                    {
+                        // Uses the static BytesRequired from the Compare just above. Reading it after
+                        // a later Compare would count the wrong set.
+                        _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
+                    }
+
+                    //Download Mods
+                    foreach (var pbo in filesToDownload)
+                    {
+
+                        SetProgressText("Scanning " + pbo + " (Working out paths)");
+
+                        // The relative path is appended without an added separator, unlike the delete
+                        // paths above.
+                        string destfolder = _modFolder + "\\" + mods[i].FolderName + pbo;
+
+                        if (!IsInsideFolder(locaBaseFolder, destfolder))
+                        {
+                            _logger.Log(LogLevel.Error, "Skipping file outside mod folder: " + pbo);
+                            continue;
                         }
 
-                        // Patching also needs every entry name to stay inside the archive's temp
-                        // folder. A single name that escapes it sends the whole archive to direct
-                        // download.
-                        if (pboArchive == null || IsObfuscated || !pboinfo.Files.All(f => IsInsideFolder(tempdest + pbo, tempdest + pbo + "\\" + f.FileName)))
+                        string pboName = pbo.Split('\\').LastOrDefault();
+
+                        bool usingSmallFiles = true;
+
+                        //Check for pbo patching
+                        SetProgressText("Scanning " + pbo + " (Checking whether or not to use pbo patching)");
+
+                        // Packed archives are patched entry by entry only when SwiftPbo is enabled.
+                        // Every other file, and any archive that falls back, is downloaded whole as
+                        // one zip.
+                        if (pbo.EndsWith(".pbo", StringComparison.InvariantCultureIgnoreCase) && _useSwiftPbo)
                         {
-                            usingSmallFiles = true;
-                            SetProgressText("Scanning " + pbo + " (Skipping PBO Patching)");
-                        }
-                        else
-                        {
+                            usingSmallFiles = false;
+                            SetProgressText("Scanning " + pbo + " (Downloading PBO Info)");
+                            var pboinfo = await GetPboInfo(mods[i], pbo);
+
+                            bool IsObfuscated = pboinfo.ProductEntry.ProductVersion.ToLower().Contains("obfuscated");
+
+                            string tempdest = _tempFolder + "\\" + mods[i].FolderName;
 
 
-                            SetProgressText("Scanning " + pbo + " (Using PBO Patching)");
+                            PboArchive pboArchive = null;
 
+                            // The local archive is opened only as a source of reusable entries. A
+                            // failure to open it leaves pboArchive null, which forces a whole download
+                            // below.
+                            if(System.IO.File.Exists(destfolder) && IsObfuscated ==  false)
+                            {
+                                try
+                                {
+                                    SetProgressText("Scanning " + pbo + " (Opening existing PBO)");
+                                    pboArchive = new PboArchive(destfolder, true);
+                                }catch{ }
+                            }
 
-                            pboinfo.Mod = mods[i];
-                            pboinfo.Destination = pbo;
-                            // FileSize is added to CompletedSize when the rebuild finishes, so it
-                            // must match the size counted in TotalSize.
-                            pboinfo.FileSize = repoBaseChecksum.SizeOf(pbo);
-
-                            List<PendingPboDownload> pboChainDownload = new List<PendingPboDownload>();
-
-                            bool hasSmallFiles = false;
-
-                            foreach (var fileEntry in pboinfo.Files)
+                            // Patching also needs every entry name to stay inside the archive's temp
+                            // folder. A single name that escapes it sends the whole archive to direct
+                            // download.
+                            if (pboArchive == null || IsObfuscated || !pboinfo.Files.All(f => IsInsideFolder(tempdest + pbo, tempdest + pbo + "\\" + f.FileName)))
+                            {
+                                usingSmallFiles = true;
+                                SetProgressText("Scanning " + pbo + " (Skipping PBO Patching)");
+                            }
+                            else
                             {
 
-                                SetProgressText("Scanning " + pbo + " (Comparing" + fileEntry.FileName + ")");
 
-                                bool doDownload = true;
+                                SetProgressText("Scanning " + pbo + " (Using PBO Patching)");
 
-                                string doPath = GetTempPath(pboinfo);
-                                // Entries are matched by exact file name. A renamed entry counts
-                                // as new and is downloaded.
-                                var existingEntry = pboArchive?.Files.FirstOrDefault(t => t.FileName == fileEntry.FileName);
-                                if (existingEntry != null)
+
+                                pboinfo.Mod = mods[i];
+                                pboinfo.Destination = pbo;
+                                // FileSize is added to CompletedSize when the rebuild finishes, so it
+                                // must match the size counted in TotalSize.
+                                pboinfo.FileSize = repoBaseChecksum.SizeOf(pbo);
+
+                                List<PendingPboDownload> pboChainDownload = new List<PendingPboDownload>();
+
+                                bool hasSmallFiles = false;
+
+                                foreach (var fileEntry in pboinfo.Files)
                                 {
-                                    SetProgressText("Scanning " + pbo + " (Readng existing " + fileEntry.FileName + ")");
-                                    byte[] existingMD5 = pboArchive.GetMD5(existingEntry);
-                                    if (CrcsMatch(existingMD5, fileEntry.Checksum))
-                                    {
-                                        _progress.DownloadBytesSkipped += fileEntry.DataSize;
-                                        doDownload = false;
-                                        // Matching entries are copied into the temp folder because
-                                        // the rebuild takes every entry from there, not from the
-                                        // old archive.
-                                        pboArchive.Extract(existingEntry, GetTempPath(pboinfo) + "\\" + fileEntry.FileName);
-                                    }
-                                }
 
-                                if (doDownload)
-                                {
-                                    SetProgressText("Scanning " + pbo + " (Comparing " + fileEntry.FileName + " Checksums)");
+                                    SetProgressText("Scanning " + pbo + " (Comparing" + fileEntry.FileName + ")");
 
-                                    // A file already in the temp folder, for example one left by
-                                    // an interrupted earlier run, is reused when its MD5 matches.
-                                    if (System.IO.File.Exists(doPath + "\\" + fileEntry.FileName))
+                                    bool doDownload = true;
+
+                                    string doPath = GetTempPath(pboinfo);
+                                    // Entries are matched by exact file name. A renamed entry counts
+                                    // as new and is downloaded.
+                                    var existingEntry = pboArchive?.Files.FirstOrDefault(t => t.FileName == fileEntry.FileName);
+                                    if (existingEntry != null)
                                     {
-                                        using (var existingFile = System.IO.File.OpenRead(doPath + "\\" + fileEntry.FileName))
+                                        SetProgressText("Scanning " + pbo + " (Readng existing " + fileEntry.FileName + ")");
+                                        byte[] existingMD5 = pboArchive.GetMD5(existingEntry);
+                                        if (CrcsMatch(existingMD5, fileEntry.Checksum))
                                         {
-                                            if (CrcsMatch(md5.ComputeHash(existingFile), fileEntry.Checksum))
+                                            _progress.DownloadBytesSkipped += fileEntry.DataSize;
+                                            doDownload = false;
+                                            // Matching entries are copied into the temp folder because
+                                            // the rebuild takes every entry from there, not from the
+                                            // old archive.
+                                            pboArchive.Extract(existingEntry, GetTempPath(pboinfo) + "\\" + fileEntry.FileName);
+                                        }
+                                    }
+
+                                    if (doDownload)
+                                    {
+                                        SetProgressText("Scanning " + pbo + " (Comparing " + fileEntry.FileName + " Checksums)");
+
+                                        // A file already in the temp folder, for example one left by
+                                        // an interrupted earlier run, is reused when its MD5 matches.
+                                        if (System.IO.File.Exists(doPath + "\\" + fileEntry.FileName))
+                                        {
+                                            using (var existingFile = System.IO.File.OpenRead(doPath + "\\" + fileEntry.FileName))
                                             {
-                                                doDownload = false;
-                                                _progress.DownloadBytesSkipped += fileEntry.DataSize;
+                                                if (CrcsMatch(md5.ComputeHash(existingFile), fileEntry.Checksum))
+                                                {
+                                                    doDownload = false;
+                                                    _progress.DownloadBytesSkipped += fileEntry.DataSize;
+                                                }
+                                            }
+                                        }
+                                    }
+                                    if (doDownload)
+                                    {
+                                        // Entries below 100000 bytes are not queued one by one. A
+                                        // single smallfiles.zip per archive supplies all of them.
+                                        if(fileEntry.DataSize < 100000)
+                                        {
+                                            SetProgressText("Scanning " + pbo + " (Small files required)");
+                                            hasSmallFiles = true;
+                                        }
+                                        else
+                                        {
+                                            SetProgressText("Scanning " + pbo + " (Adding " + fileEntry.FileName + " to Queue)");
+                                            lock (pboChainDownload)
+                                            {
+                                                pboChainDownload.Add(new PendingPboDownload()
+                                                {
+                                                    Dest = GetTempPath(pboinfo),
+                                                    Request = new FileDownloadRequestModel()
+                                                    {
+                                                        FileName = pbo + "\\" + fileEntry.FileName+ ".zip",
+                                                        ModId = mods[i].ModId,
+                                                        RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
+                                                    }
+                                                });
                                             }
                                         }
                                     }
                                 }
-                                if (doDownload)
+
+                                if (hasSmallFiles)
                                 {
-                                    // Entries below 100000 bytes are not queued one by one. A
-                                    // single smallfiles.zip per archive supplies all of them.
-                                    if(fileEntry.DataSize < 100000)
+                                    SetProgressText("Scanning " + pbo + " (Adding small files to Queue)");
+                                    lock (pboChainDownload)
                                     {
-                                        SetProgressText("Scanning " + pbo + " (Small files required)");
-                                        hasSmallFiles = true;
-                                    }
-                                    else
-                                    {
-                                        SetProgressText("Scanning " + pbo + " (Adding " + fileEntry.FileName + " to Queue)");
-                                        lock (pboChainDownload)
+                                        pboChainDownload.Add(new PendingPboDownload()
                                         {
-                                            pboChainDownload.Add(new PendingPboDownload()
+                                            Dest = tempdest + pbo,
+                                            Request = new FileDownloadRequestModel()
                                             {
-                                                Dest = GetTempPath(pboinfo),
-                                                Request = new FileDownloadRequestModel()
-                                                {
-                                                    FileName = pbo + "\\" + fileEntry.FileName+ ".zip",
-                                                    ModId = mods[i].ModId,
-                                                    RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
-                                                }
-                                            });
-                                        }
+                                                FileName = pbo + "\\" + pboName + ".smallfiles.zip",
+                                                ModId = mods[i].ModId,
+                                                RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
+                                            }
+                                        });
                                     }
                                 }
-                            }
 
-                            if (hasSmallFiles)
-                            {
-                                SetProgressText("Scanning " + pbo + " (Adding small files to Queue)");
-                                lock (pboChainDownload)
+                                SetProgressText("Scanning " + pbo + " (Adding to Queue)");
+                                lock (pendingPboDownloads)
                                 {
-                                    pboChainDownload.Add(new PendingPboDownload()
+                                    // The key is a fresh PboInfo object, so each archive gets its own
+                                    // entry. The chain list is also what DownloadNextPbo locks on.
+                                    pendingPboDownloads.Add(pboinfo, pboChainDownload);
+                                }
+                            }
+                        }
+
+                        if (usingSmallFiles)
+                        {
+                            SetProgressText("Scanning " + pbo + " (Adding Direct Download to Queue)");
+                            lock (pendingDirectDownloads)
+                            {
+                                pendingDirectDownloads.Add(new PendingDirectDownload()
+                                {
+                                    FileSize = repoBaseChecksum.SizeOf(pbo),
+                                    Dest = destfolder,
+                                    Request = new FileDownloadRequestModel()
                                     {
-                                        Dest = tempdest + pbo,
-                                        Request = new FileDownloadRequestModel()
-                                        {
-                                            FileName = pbo + "\\" + pboName + ".smallfiles.zip",
-                                            ModId = mods[i].ModId,
-                                            RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
-                                        }
-                                    });
-                                }
-                            }
-
-                            SetProgressText("Scanning " + pbo + " (Adding to Queue)");
-                            lock (pendingPboDownloads)
-                            {
-                                // The key is a fresh PboInfo object, so each archive gets its own
-                                // entry. The chain list is also what DownloadNextPbo locks on.
-                                pendingPboDownloads.Add(pboinfo, pboChainDownload);
+                                        FileName = pbo.EndsWith(".pbo",StringComparison.InvariantCultureIgnoreCase) ? pbo + "\\" + pboName + ".zip" : pbo + ".zip",
+                                        ModId = mods[i].ModId,
+                                        RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
+                                    }
+                                });
                             }
                         }
+
+                        SetProgressText("Finished Scanning " + pbo);
+
                     }
 
-                    if (usingSmallFiles)
+                    //Download/Compare TS3 Plugin
+                    SetProgressText("Scanning " + mods[i].Name + " TeamSpeak Plugin");
+
+                    if (mods[i].HasTeamSpeakPlugin == true)
                     {
-                        SetProgressText("Scanning " + pbo + " (Adding Direct Download to Queue)");
-                        lock (pendingDirectDownloads)
+                        // The lists are reused for each source, so they must be cleared before the
+                        // plugin Compare appends to them.
+                        filesToDelete.Clear();
+                        filesToDownload.Clear();
+                        foldersToDelete.Clear();
+
+                        string localTS3Folder = _ts3Folder + "\\plugins";
+                        localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(localTS3Folder, _progress);
+                        var repoTS3Checksum = await GetRepoChecksumDB(mods[i], RepositoryFileType.TeamSpeakFiles);
+                        repoTS3Checksum.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, false, "\\");
+                        lock (_progress)
                         {
-                            pendingDirectDownloads.Add(new PendingDirectDownload()
+                            _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
+                        }
+
+                        // Delete Files
+                        foreach (var file in filesToDelete)
+                        {
+                            string filePath = localTS3Folder + "\\" + file;
+                            if (!IsInsideFolder(localTS3Folder, filePath))
                             {
-                                FileSize = repoBaseChecksum.SizeOf(pbo),
-                                Dest = destfolder,
-                                Request = new FileDownloadRequestModel()
-                                {
-                                    FileName = pbo.EndsWith(".pbo",StringComparison.InvariantCultureIgnoreCase) ? pbo + "\\" + pboName + ".zip" : pbo + ".zip",
-                                    ModId = mods[i].ModId,
-                                    RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet
-                                }
-                            });
+                                _logger.Log(LogLevel.Error, "Skipping delete of file outside TeamSpeak plugins folder: " + file);
+                                continue;
+                            }
+                            System.IO.File.Delete(filePath);
+
                         }
-                    }
 
-                    SetProgressText("Finished Scanning " + pbo);
-
-                }
-
-                //Download/Compare TS3 Plugin
-                SetProgressText("Scanning " + mods[i].Name + " TeamSpeak Plugin");
-
-                if (mods[i].HasTeamSpeakPlugin.Value)
-                {
-                    // The lists are reused for each source, so they must be cleared before the
-                    // plugin Compare appends to them.
-                    filesToDelete.Clear();
-                    filesToDownload.Clear();
-                    foldersToDelete.Clear();
-
-                    string localTS3Folder = _ts3Folder + "\\plugins";
-                    localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(localTS3Folder, _progress);
-                    var repoTS3Checksum = await GetRepoChecksumDB(mods[i], RepositoryFileType.TeamSpeakFiles);
-                    repoTS3Checksum.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, false, "\\");
-                    lock (_progress)
-                    {
-                        _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
-                    }
-
-                    // Delete Files
-                    foreach (var file in filesToDelete)
-                    {
-                        string filePath = localTS3Folder + "\\" + file;
-                        if (!IsInsideFolder(localTS3Folder, filePath))
+                        // Delete Folders
+                        foreach (var folder in foldersToDelete)
                         {
-                            _logger.Log(LogLevel.Error, "Skipping delete of file outside TeamSpeak plugins folder: " + file);
-                            continue;
+                            string folderPath = localTS3Folder + "\\" + folder;
+                            if (!IsInsideFolder(localTS3Folder, folderPath))
+                            {
+                                _logger.Log(LogLevel.Error, "Skipping delete of folder outside TeamSpeak plugins folder: " + folder);
+                                continue;
+                            }
+                            System.IO.Directory.Delete(folderPath, true);
                         }
-                        System.IO.File.Delete(filePath);
 
-                    }
 
-                    // Delete Folders
-                    foreach (var folder in foldersToDelete)
-                    {
-                        string folderPath = localTS3Folder + "\\" + folder;
-                        if (!IsInsideFolder(localTS3Folder, folderPath))
+                        foreach (var item in filesToDownload)
                         {
-                            _logger.Log(LogLevel.Error, "Skipping delete of folder outside TeamSpeak plugins folder: " + folder);
-                            continue;
-                        }
-                        System.IO.Directory.Delete(folderPath, true);
-                    }
-
-
-                    foreach (var item in filesToDownload)
-                    {
-                        // The item is appended directly to the folder path and relies on the
-                        // leading separator from the "\\" prefix passed to Compare.
-                        string doPath = localTS3Folder + item;
-                        if (!IsInsideFolder(localTS3Folder, doPath))
-                        {
-                            _logger.Log(LogLevel.Error, "Skipping file outside TeamSpeak plugins folder: " + item);
-                            continue;
-                        }
+                            // The item is appended directly to the folder path and relies on the
+                            // leading separator from the "\\" prefix passed to Compare.
+                            string doPath = localTS3Folder + item;
+                            if (!IsInsideFolder(localTS3Folder, doPath))
+                            {
+                                _logger.Log(LogLevel.Error, "Skipping file outside TeamSpeak plugins folder: " + item);
+                                continue;
+                            }
                         
-                        lock (pendingDirectDownloads)
-                        {
-                            pendingDirectDownloads.Add(new PendingDirectDownload()
+                            lock (pendingDirectDownloads)
                             {
-                                FileSize = repoTS3Checksum.SizeOf(item),
-                                Dest = doPath,
-                                Request = new FileDownloadRequestModel()
+                                pendingDirectDownloads.Add(new PendingDirectDownload()
                                 {
-                                    FileName = item + ".zip",
-                                    ModId = mods[i].ModId,
-                                    RepositoryFileType = FileDownloadRequestModelRepositoryFileType.TeamSpeakFiles
-                                }
-                            });
+                                    FileSize = repoTS3Checksum.SizeOf(item),
+                                    Dest = doPath,
+                                    Request = new FileDownloadRequestModel()
+                                    {
+                                        FileName = item + ".zip",
+                                        ModId = mods[i].ModId,
+                                        RepositoryFileType = FileDownloadRequestModelRepositoryFileType.TeamSpeakFiles
+                                    }
+                                });
+                            }
                         }
                     }
-                }
 
 
                 
-                //Download/Compare User Config
-                SetProgressText("Scanning " + mods[i].Name + " User Config.");
+                    //Download/Compare User Config
+                    SetProgressText("Scanning " + mods[i].Name + " User Config.");
 
-                if (mods[i].HasUserConfig.Value)
-                {
-                    // The lists are cleared again so the results from the plugin compare are not
-                    // applied to the UserConfig folder.
-                    filesToDelete.Clear();
-                    filesToDownload.Clear();
-                    foldersToDelete.Clear();
+                    if (mods[i].HasUserConfig == true)
+                    {
+                        // The lists are cleared again so the results from the plugin compare are not
+                        // applied to the UserConfig folder.
+                        filesToDelete.Clear();
+                        filesToDownload.Clear();
+                        foldersToDelete.Clear();
 
-                    // The UserConfig folder is created on demand so that ReadFolder has a folder
-                    // to scan.
-                    string userConfigFolder = _arma3exefolder + "\\UserConfig";
-                    if (!System.IO.Directory.Exists(userConfigFolder))
-                    {
-                        System.IO.Directory.CreateDirectory(userConfigFolder);
-                    }
-                    localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(userConfigFolder, _progress);
-                    var repo = await GetRepoChecksumDB(mods[i], RepositoryFileType.UserConfig);
-                    repo.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, false, "\\");
-                    lock (_progress)
-                    {
-                        _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
-                    }
-
-                    // Delete Files
-                    foreach (var file in filesToDelete)
-                    {
-                        string filePath = userConfigFolder + "\\" + file;
-                        if (!IsInsideFolder(userConfigFolder, filePath))
+                        // The UserConfig folder is created on demand so that ReadFolder has a folder
+                        // to scan.
+                        string userConfigFolder = _arma3exefolder + "\\UserConfig";
+                        if (!System.IO.Directory.Exists(userConfigFolder))
                         {
-                            _logger.Log(LogLevel.Error, "Skipping delete of file outside UserConfig folder: " + file);
-                            continue;
+                            System.IO.Directory.CreateDirectory(userConfigFolder);
                         }
-                        System.IO.File.Delete(filePath);
-
-                    }
-
-                    // Delete Folders
-                    foreach (var folder in foldersToDelete)
-                    {
-                        string folderPath = userConfigFolder + "\\" + folder;
-                        if (!IsInsideFolder(userConfigFolder, folderPath))
+                        localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(userConfigFolder, _progress);
+                        var repo = await GetRepoChecksumDB(mods[i], RepositoryFileType.UserConfig);
+                        repo.Compare(localBaseChecksum, filesToDownload, filesToDelete, foldersToDelete, false, "\\");
+                        lock (_progress)
                         {
-                            _logger.Log(LogLevel.Error, "Skipping delete of folder outside UserConfig folder: " + folder);
-                            continue;
+                            _progress.TotalSize += ChecksumDB.ChecksumDB.BytesRequired;
                         }
-                        System.IO.Directory.Delete(folderPath, true);
-                    }
 
-                    foreach (var item in filesToDownload)
-                    {
-                        string doPath = userConfigFolder + item;
-                        if (!IsInsideFolder(userConfigFolder, doPath))
+                        // Delete Files
+                        foreach (var file in filesToDelete)
                         {
-                            _logger.Log(LogLevel.Error, "Skipping file outside UserConfig folder: " + item);
-                            continue;
-                        }
-                        
-                        lock (pendingDirectDownloads)
-                        {
-                            pendingDirectDownloads.Add(new PendingDirectDownload()
+                            string filePath = userConfigFolder + "\\" + file;
+                            if (!IsInsideFolder(userConfigFolder, filePath))
                             {
-                                FileSize = repo.SizeOf(item),
-                                Dest = doPath,
-                                Request = new FileDownloadRequestModel()
+                                _logger.Log(LogLevel.Error, "Skipping delete of file outside UserConfig folder: " + file);
+                                continue;
+                            }
+                            System.IO.File.Delete(filePath);
+
+                        }
+
+                        // Delete Folders
+                        foreach (var folder in foldersToDelete)
+                        {
+                            string folderPath = userConfigFolder + "\\" + folder;
+                            if (!IsInsideFolder(userConfigFolder, folderPath))
+                            {
+                                _logger.Log(LogLevel.Error, "Skipping delete of folder outside UserConfig folder: " + folder);
+                                continue;
+                            }
+                            System.IO.Directory.Delete(folderPath, true);
+                        }
+
+                        foreach (var item in filesToDownload)
+                        {
+                            string doPath = userConfigFolder + item;
+                            if (!IsInsideFolder(userConfigFolder, doPath))
+                            {
+                                _logger.Log(LogLevel.Error, "Skipping file outside UserConfig folder: " + item);
+                                continue;
+                            }
+                        
+                            lock (pendingDirectDownloads)
+                            {
+                                pendingDirectDownloads.Add(new PendingDirectDownload()
                                 {
-                                    FileName = item + ".zip",
-                                    ModId = mods[i].ModId,
-                                    RepositoryFileType = FileDownloadRequestModelRepositoryFileType.UserConfig
-                                }
-                            });
+                                    FileSize = repo.SizeOf(item),
+                                    Dest = doPath,
+                                    Request = new FileDownloadRequestModel()
+                                    {
+                                        FileName = item + ".zip",
+                                        ModId = mods[i].ModId,
+                                        RepositoryFileType = FileDownloadRequestModelRepositoryFileType.UserConfig
+                                    }
+                                });
+                            }
                         }
                     }
+                    SetProgressText("Finished Scanning " + mods[i].Name);
                 }
-                SetProgressText("Finished Scanning " + mods[i].Name);
+            }
+            catch
+            {
+                _done = true;
+                Task.WaitAll(DownloadTasks.ToArray());
+                _progress.DownloadHandlers.Clear();
+                throw;
             }
             
             lock (_progress)
@@ -780,7 +795,8 @@ namespace SELDAVO.Syncer
 
         /// <summary>
         /// Returns false only when no inactive entry exists. A failed download still returns true
-        /// after clearing Active, so another pass can pick the same entry up again.
+        /// after clearing Active, so another pass can pick the same entry up again, until it has
+        /// failed downloadTryCount times and leaves the queue.
         /// </summary>
         public async Task<bool> DownloadNextDirect(DownloadProgressHandlerBase downloadProgress)
         {
@@ -813,8 +829,9 @@ namespace SELDAVO.Syncer
                     archive.ExtractToDirectory(System.IO.Path.GetDirectoryName(file.Dest), true);
                     lock (pendingDirectDownloads)
                     {
-                        // The entry leaves the queue only after a successful extract. A failure
-                        // resets Active in the catch block, and the entry is retried later.
+                        // The entry leaves the queue after a successful extract. A failure resets
+                        // Active in the catch block, and the entry is retried until it has failed
+                        // downloadTryCount times.
                         pendingDirectDownloads.Remove(file);
                     }
                     lock (_progress)
@@ -822,7 +839,18 @@ namespace SELDAVO.Syncer
                         _progress.CompletedSize += file.FileSize;
                     }
                 }
-                catch {file.Active = false; } // Resume on failure
+                catch (Exception E)
+                {
+                    _logger.Log(LogLevel.Error, new Exception("Failed to load file", E)); // Resume on failure
+                    lock (pendingDirectDownloads)
+                    {
+                        file.Active = false;
+                        if (++file.Failures == downloadTryCount)
+                        {
+                            pendingDirectDownloads.Remove(file);
+                        }
+                    }
+                }
 
 
             lock (_progress)
@@ -890,7 +918,7 @@ namespace SELDAVO.Syncer
                             _progress.RebuildProgress = 0;
                         }
                         archive.ExtractToDirectory(file.Dest, true);
-                        lock (downloads)
+                        lock (pendingPboDownloads)
                         {
                             downloads.Remove(file);
                         }
@@ -898,9 +926,14 @@ namespace SELDAVO.Syncer
                     catch (Exception E)
                     {
                         _logger.Log(LogLevel.Error, new Exception("Failed to load file", E)); // Resume on failure
-                        lock (file)
+                        lock (pendingPboDownloads)
                         {
                             file.Active = false;
+                            // An archive whose entry fails downloadTryCount times is left as it is.
+                            if (++file.Failures == downloadTryCount)
+                            {
+                                pendingPboDownloads.Remove(pbo);
+                            }
                         }
                     }
                 }
@@ -971,7 +1004,10 @@ namespace SELDAVO.Syncer
                         // The archive is removed from the queue only after Clone succeeds. If
                         // Clone throws, the same archive stays first and is tried again on the
                         // next pass.
-                        pendingRebuilds.RemoveAt(0);
+                        lock (pendingRebuilds)
+                        {
+                            pendingRebuilds.RemoveAt(0);
+                        }
                         lock (_progress)
                         {
                             _progress.CompletedSize += pbo.FileSize;
@@ -1039,8 +1075,8 @@ namespace SELDAVO.Syncer
 
 
         /// <summary>
-        /// Any failure is logged and returns an empty database. Compare then treats every local
-        /// file as extra and every repository file as missing.
+        /// Any failure is logged and thrown, so that it is never taken for an empty repository,
+        /// whose Compare would list every local file as extra.
         /// </summary>
         public async Task<ChecksumDB.ChecksumDB> GetRepoChecksumDB(ModViewModel mod, RepositoryFileType type = RepositoryFileType.FileSet)
         {
@@ -1058,7 +1094,7 @@ namespace SELDAVO.Syncer
             catch (Exception E)
             {
                 _logger.Log(LogLevel.Error, new Exception("Failed to download " + mod.Name + "'s  syncdata for " + Enum.GetName(typeof(RepositoryFileType), type), E));
-                return new ChecksumDB.ChecksumDB();
+                throw;
             }
 
 

@@ -50,6 +50,7 @@ namespace SELDAVO.Syncer.Tests
             Write(_root + "/ts3/plugins/other.dll", "other");
             Write(_root + "/game/UserConfig/keep.hpp", "keep");
 
+            // The other mods leave their plugin and UserConfig flags unset (null), as an index may.
             // What FindChanges leaves out for a server without membership: members-only,
             // client-only, up to date.
             AddMod(2, "@members", membersOnly: true);
@@ -92,6 +93,17 @@ namespace SELDAVO.Syncer.Tests
             Assert.Equal(20, _progress.TotalSize);
             Assert.Equal(20, _progress.CompletedSize);
             Assert.Empty(await sydaTra.FindChanges());
+
+            // A file that the server can't serve is given up after a few tries and logged.
+            Write(_root + "/repo/1/FileSet/addons/bad.pbo", "not an archive");
+            await sydaTra.Update(new[] { "@a" });
+            Assert.Contains("Failed to load file", _log);
+            Assert.False(File.Exists(_root + "/mods/@a/addons/bad.pbo"));
+
+            // Syncdata that can't be had stops Update, and nothing is deleted.
+            Directory.Delete(_root + "/repo/1/FileSet", true);
+            await Assert.ThrowsAsync<HttpRequestException>(() => sydaTra.Update(new[] { "@a" }));
+            Assert.Equal("new", File.ReadAllText(_root + "/mods/@a/mod.cpp"));
         }
 
         [Fact(Timeout = 60000)]
@@ -167,7 +179,7 @@ namespace SELDAVO.Syncer.Tests
             return Enumerable.Range(0, count).Select(i => (byte)(i * seed)).ToArray();
         }
 
-        private void AddMod(int id, string folder, bool membersOnly = false, bool onServer = true, bool plugin = false, bool userConfig = false)
+        private void AddMod(int id, string folder, bool membersOnly = false, bool onServer = true, bool? plugin = null, bool? userConfig = null)
         {
             _mods.Add(new ModViewModel() { ModId = id, Name = folder, FolderName = folder, MembersOnly = membersOnly, RunOnClients = true, RunOnServer = onServer, HasTeamSpeakPlugin = plugin, HasUserConfig = userConfig });
             Write(_root + "/repo/index.json", JsonConvert.SerializeObject(new RepositoryIndexViewModel() { Mods = _mods }));
@@ -181,8 +193,7 @@ namespace SELDAVO.Syncer.Tests
                 string data = _root + "/data/" + files.Count;
                 Write(data, "");
                 File.WriteAllBytes(data, entry.Value);
-                var info = new PboFileInfo() { FileName = entry.Key, OriginalFileName = Encoding.UTF8.GetBytes(entry.Key), DataSize = (ulong)entry.Value.Length, OrigSize = (ulong)entry.Value.Length, TimeStamp = 1700000000 };
-                files.Add(info.ToFileEntry(), data);
+                files.Add(new FileEntry(entry.Key, 0, (ulong)entry.Value.Length, 1700000000, (ulong)entry.Value.Length, 0, Encoding.UTF8.GetBytes(entry.Key)), data);
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(_root + path));
