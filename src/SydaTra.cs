@@ -105,13 +105,13 @@ namespace SELDAVO.Syncer
 
                 var repoBaseChecksum = await GetRepoChecksumDB(mods[i]);
 
-                string locaBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
+                string localBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
 
                 ChecksumDB.ChecksumDB localBaseChecksum;
 
-                if (System.IO.Directory.Exists(locaBaseFolder))
+                if (System.IO.Directory.Exists(localBaseFolder))
                 {
-                    localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(locaBaseFolder, _progress);
+                    localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(localBaseFolder, _progress);
                 }
                 else
                 {
@@ -308,13 +308,13 @@ namespace SELDAVO.Syncer
                 {
                     var repoBaseChecksum = await GetRepoChecksumDB(mods[i]);
 
-                    string locaBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
+                    string localBaseFolder = System.IO.Path.Combine(_modFolder, mods[i].FolderName);
 
                     ChecksumDB.ChecksumDB localBaseChecksum;
 
                     try
                     {
-                        localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(locaBaseFolder, _progress);
+                        localBaseChecksum = ChecksumDB.ChecksumDB.ReadFolder(localBaseFolder, _progress);
                     }
                     catch(Exception E)
                     {
@@ -337,8 +337,8 @@ namespace SELDAVO.Syncer
                     // Delete Files
                     foreach (var file in filesToDelete)
                     {
-                        string filePath = locaBaseFolder + "\\" + file;
-                        if (!IsInsideFolder(locaBaseFolder, filePath))
+                        string filePath = localBaseFolder + "\\" + file;
+                        if (!IsInsideFolder(localBaseFolder, filePath))
                         {
                             _logger.Log(LogLevel.Error, "Skipping delete of file outside mod folder: " + file);
                             continue;
@@ -350,8 +350,8 @@ namespace SELDAVO.Syncer
                     // Delete Folders
                     foreach (var folder in foldersToDelete)
                     {
-                        string folderPath = locaBaseFolder + "\\" + folder;
-                        if (!IsInsideFolder(locaBaseFolder, folderPath))
+                        string folderPath = localBaseFolder + "\\" + folder;
+                        if (!IsInsideFolder(localBaseFolder, folderPath))
                         {
                             _logger.Log(LogLevel.Error, "Skipping delete of folder outside mod folder: " + folder);
                             continue;
@@ -376,7 +376,7 @@ namespace SELDAVO.Syncer
                         // paths above.
                         string destfolder = _modFolder + "\\" + mods[i].FolderName + pbo;
 
-                        if (!IsInsideFolder(locaBaseFolder, destfolder))
+                        if (!IsInsideFolder(localBaseFolder, destfolder))
                         {
                             _logger.Log(LogLevel.Error, "Skipping file outside mod folder: " + pbo);
                             continue;
