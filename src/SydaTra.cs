@@ -374,9 +374,9 @@ namespace SELDAVO.Syncer
 
                         // The relative path is appended without an added separator, unlike the delete
                         // paths above.
-                        string destfolder = _modFolder + "\\" + mods[i].FolderName + pbo;
+                        string destPath = _modFolder + "\\" + mods[i].FolderName + pbo;
 
-                        if (!IsInsideFolder(localBaseFolder, destfolder))
+                        if (!IsInsideFolder(localBaseFolder, destPath))
                         {
                             _logger.Log(LogLevel.Error, "Skipping file outside mod folder: " + pbo);
                             continue;
@@ -384,7 +384,7 @@ namespace SELDAVO.Syncer
 
                         string pboName = pbo.Split('\\').LastOrDefault();
 
-                        bool usingSmallFiles = true;
+                        bool useDirectDownload = true;
 
                         //Check for pbo patching
                         SetProgressText("Scanning " + pbo + " (Checking whether or not to use pbo patching)");
@@ -394,7 +394,7 @@ namespace SELDAVO.Syncer
                         // one zip.
                         if (pbo.EndsWith(".pbo", StringComparison.InvariantCultureIgnoreCase) && _useSwiftPbo)
                         {
-                            usingSmallFiles = false;
+                            useDirectDownload = false;
                             SetProgressText("Scanning " + pbo + " (Downloading PBO Info)");
                             var pboinfo = await GetPboInfo(mods[i], pbo);
 
@@ -408,12 +408,12 @@ namespace SELDAVO.Syncer
                             // The local archive is opened only as a source of reusable entries. A
                             // failure to open it leaves pboArchive null, which forces a whole download
                             // below.
-                            if(System.IO.File.Exists(destfolder) && IsObfuscated ==  false)
+                            if(System.IO.File.Exists(destPath) && IsObfuscated ==  false)
                             {
                                 try
                                 {
                                     SetProgressText("Scanning " + pbo + " (Opening existing PBO)");
-                                    pboArchive = new PboArchive(destfolder, true);
+                                    pboArchive = new PboArchive(destPath, true);
                                 }catch{ }
                             }
 
@@ -422,7 +422,7 @@ namespace SELDAVO.Syncer
                             // download.
                             if (pboArchive == null || IsObfuscated || !pboinfo.Files.All(f => IsInsideFolder(tempdest + pbo, tempdest + pbo + "\\" + f.FileName)))
                             {
-                                usingSmallFiles = true;
+                                useDirectDownload = true;
                                 SetProgressText("Scanning " + pbo + " (Skipping PBO Patching)");
                             }
                             else
@@ -449,7 +449,7 @@ namespace SELDAVO.Syncer
 
                                     bool doDownload = true;
 
-                                    string doPath = GetTempPath(pboinfo);
+                                    string tempPath = GetTempPath(pboinfo);
                                     // Entries are matched by exact file name. A renamed entry counts
                                     // as new and is downloaded.
                                     var existingEntry = pboArchive?.Files.FirstOrDefault(t => t.FileName == fileEntry.FileName);
@@ -474,9 +474,9 @@ namespace SELDAVO.Syncer
 
                                         // A file already in the temp folder, for example one left by
                                         // an interrupted earlier run, is reused when its MD5 matches.
-                                        if (System.IO.File.Exists(doPath + "\\" + fileEntry.FileName))
+                                        if (System.IO.File.Exists(tempPath + "\\" + fileEntry.FileName))
                                         {
-                                            using (var existingFile = System.IO.File.OpenRead(doPath + "\\" + fileEntry.FileName))
+                                            using (var existingFile = System.IO.File.OpenRead(tempPath + "\\" + fileEntry.FileName))
                                             {
                                                 if (CrcsMatch(md5.ComputeHash(existingFile), fileEntry.Checksum))
                                                 {
@@ -543,7 +543,7 @@ namespace SELDAVO.Syncer
                             }
                         }
 
-                        if (usingSmallFiles)
+                        if (useDirectDownload)
                         {
                             SetProgressText("Scanning " + pbo + " (Adding Direct Download to Queue)");
                             lock (pendingDirectDownloads)
@@ -551,7 +551,7 @@ namespace SELDAVO.Syncer
                                 pendingDirectDownloads.Add(new PendingDirectDownload()
                                 {
                                     FileSize = repoBaseChecksum.SizeOf(pbo),
-                                    Dest = destfolder,
+                                    Dest = destPath,
                                     Request = new FileDownloadRequestModel()
                                     {
                                         FileName = pbo.EndsWith(".pbo",StringComparison.InvariantCultureIgnoreCase) ? pbo + "\\" + pboName + ".zip" : pbo + ".zip",
@@ -616,8 +616,8 @@ namespace SELDAVO.Syncer
                         {
                             // The item is appended directly to the folder path and relies on the
                             // leading separator from the "\\" prefix passed to Compare.
-                            string doPath = localTS3Folder + item;
-                            if (!IsInsideFolder(localTS3Folder, doPath))
+                            string destPath = localTS3Folder + item;
+                            if (!IsInsideFolder(localTS3Folder, destPath))
                             {
                                 _logger.Log(LogLevel.Error, "Skipping file outside TeamSpeak plugins folder: " + item);
                                 continue;
@@ -628,7 +628,7 @@ namespace SELDAVO.Syncer
                                 pendingDirectDownloads.Add(new PendingDirectDownload()
                                 {
                                     FileSize = repoTS3Checksum.SizeOf(item),
-                                    Dest = doPath,
+                                    Dest = destPath,
                                     Request = new FileDownloadRequestModel()
                                     {
                                         FileName = item + ".zip",
@@ -695,8 +695,8 @@ namespace SELDAVO.Syncer
 
                         foreach (var item in filesToDownload)
                         {
-                            string doPath = userConfigFolder + item;
-                            if (!IsInsideFolder(userConfigFolder, doPath))
+                            string destPath = userConfigFolder + item;
+                            if (!IsInsideFolder(userConfigFolder, destPath))
                             {
                                 _logger.Log(LogLevel.Error, "Skipping file outside UserConfig folder: " + item);
                                 continue;
@@ -707,7 +707,7 @@ namespace SELDAVO.Syncer
                                 pendingDirectDownloads.Add(new PendingDirectDownload()
                                 {
                                     FileSize = repo.SizeOf(item),
-                                    Dest = doPath,
+                                    Dest = destPath,
                                     Request = new FileDownloadRequestModel()
                                     {
                                         FileName = item + ".zip",
@@ -994,12 +994,12 @@ namespace SELDAVO.Syncer
 
                         }
 
-                        string destfolder = GetDestPath(pbo);
+                        string destPath = GetDestPath(pbo);
 
                         // Rebuilds the archive at its real destination from the extracted entries
                         // in the temp folder. Every entry in pbo.Files must exist there, either
                         // reused from the old archive or downloaded.
-                        PboArchive.Clone(destfolder, pbo.ProductEntry, pbo.Files.ToDictionary(key => key.ToFileEntry(), value => GetTempPath(pbo) + "\\" + value.FileName), pbo.CheckSum);
+                        PboArchive.Clone(destPath, pbo.ProductEntry, pbo.Files.ToDictionary(key => key.ToFileEntry(), value => GetTempPath(pbo) + "\\" + value.FileName), pbo.CheckSum);
 
                         // The archive is removed from the queue only after Clone succeeds. If
                         // Clone throws, the same archive stays first and is tried again on the
