@@ -169,9 +169,7 @@ namespace SELDAVO.Syncer
 
             }
 
-            long totalTasks = ret.Sum(t => t.BytesToDownload);
-
-            _progress.TotalSize = totalTasks;
+            _progress.TotalSize = ret.Sum(t => t.BytesToDownload);
 
             return ret;
 
@@ -1116,9 +1114,7 @@ namespace SELDAVO.Syncer
         {
             byte[] data = await _clients.RepositoryClient.DownloadFileToMemoryAsync(new FileDownloadRequestModel() { FileName = pboFile + "\\pboinfo.seldavo2", ModId = mod.ModId, RepositoryFileType = FileDownloadRequestModelRepositoryFileType.FileSet }, _indexProgress);
 
-            var obj = await ReadPboArchive(data);
-
-            return obj;
+            return await ReadPboArchive(data);
         }
 
         /// <summary>
