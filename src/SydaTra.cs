@@ -270,8 +270,8 @@ namespace SELDAVO.Syncer
             // This MD5 instance is used only on the scanning path, never from the worker tasks.
             MD5 md5 = MD5.Create();
 
-            // A scan that fails still stops the workers and the rebuild loop before the error
-            // reaches the caller.
+            // However the scan ends, with no mods, an error or all queued, the workers and the
+            // rebuild loop are stopped before Update returns.
             try
             {
                 var index = await _clients.RepositoryClient.GetIndexAsync();
@@ -296,9 +296,6 @@ namespace SELDAVO.Syncer
                 if (mods.Count == 0)
                 {
                     _logger.Log(LogLevel.Debug, "No mods in modset.");
-                    _done = true;
-                    Task.WaitAll(DownloadTasks.ToArray());
-                    _progress.DownloadHandlers.Clear();
                     return;
                 }
 
@@ -718,30 +715,25 @@ namespace SELDAVO.Syncer
                     }
                     SetProgressText("Finished Scanning " + mods[i].Name);
                 }
-            }
-            catch
-            {
-                _done = true;
-                Task.WaitAll(DownloadTasks.ToArray());
-                _progress.DownloadHandlers.Clear();
-                throw;
-            }
-            
-            lock (_progress)
-            {
-                _progress.ScanTask = null;
-            }
 
-            // Set _done only after every queue entry has been added. If it were set earlier,
-            // workers and the rebuild loop could see empty queues and stop while items were still
-            // being queued.
-            _done = true;
-            
-            // Blocks the caller until all download workers and the rebuild loop have drained the
-            // queues.
-            Task.WaitAll(DownloadTasks.ToArray()); // Wait for all tasks to complete.
-           
-            _progress.DownloadHandlers.Clear();
+                lock (_progress)
+                {
+                    _progress.ScanTask = null;
+                }
+            }
+            finally
+            {
+                // Set _done only after every queue entry has been added. If it were set earlier,
+                // workers and the rebuild loop could see empty queues and stop while items were still
+                // being queued.
+                _done = true;
+
+                // Blocks the caller until all download workers and the rebuild loop have drained the
+                // queues.
+                Task.WaitAll(DownloadTasks.ToArray()); // Wait for all tasks to complete.
+
+                _progress.DownloadHandlers.Clear();
+            }
         }
         
         public async Task DownloadThread(DownloadProgressHandlerBase downloadProgress)
